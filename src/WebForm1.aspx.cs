@@ -140,6 +140,7 @@ namespace SQLIdl
 						{
 							if (dr.Read() == false)
 							{
+								dr.Close();
 								if (tempSQLStr.ToLower().StartsWith("select"))
 								{
 									Response.Write("<BR><BR><DIV class=subtitl>No records found</DIV>");
@@ -315,6 +316,10 @@ nextSQL:
 						break;
 					}
 				}
+			}
+			else if (strCommandType.Equals("CANCEL"))
+			{
+				Session.Add("CURRENTJOBSTATUS","TOCANCEL");
 			}
 			else
 			{
