@@ -109,8 +109,7 @@ namespace SQLIdl.Tests
 			Assert.Contains("Execute Time",html);
 			Assert.Contains("firstTable='T_ROWS'",html);
 			int headers=html.IndexOf("<TH>id</TH><TH>name</TH>");
-			Assert.InRange(html.IndexOf("<B>"+Expired+"</B>"),headers,int.MaxValue);
-			Assert.True(headers>0);
+			Assert.True(headers>0 && html.IndexOf("<B>"+Expired+"</B>",headers)>headers);
 			Assert.DoesNotContain("alpha",html);
 		}
 
