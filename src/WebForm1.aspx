@@ -55,7 +55,7 @@
 	</HEAD>
 	<BODY>
 		<FORM name="DBFrm" id="DBFrm" method="post" action="WebForm1.aspx">
-			Env <INPUT type="text" name="env">
+			Env <INPUT type="text" name="env" value="def">
 			Driver <INPUT type="text" name="driver">
 			Connection string <INPUT type="text" name="dburl" size="60">
 			Admin password <INPUT type="password" name="admpwd">
