@@ -64,7 +64,7 @@ namespace SQLIdl
 			}
 			catch (Exception er)
 			{
-				Response.Write("<BR><BR><DIV class=subtitl>Error <B>"+er.Message+"</B></DIV>");
+				Response.Write("<BR><BR><DIV class=subtitl>Error <B>"+System.Web.HttpUtility.HtmlEncode(er.Message)+"</B></DIV>");
 				return;
 			}
 
@@ -101,7 +101,7 @@ namespace SQLIdl
 						{
 							break;
 						}
-						if (strSQL.Length > 0 && (strSQL[i] != ';') && ((i+1)==strSQL.Length)) 
+						if (strSQL.Length > 0 && (within || strSQL[i] != ';') && ((i+1)==strSQL.Length)) 
 						{
 							tempSQL.Append(strSQL.ToString(0,i+1));
 							strSQL.Remove(0,i+1);
@@ -115,17 +115,13 @@ namespace SQLIdl
 					}
 					Response.Flush();
 					if ((tempSQLStr.Equals("")) || 
-						(tempSQLStr.ToLower().StartsWith("insert")) || 
-						(tempSQLStr.ToLower().StartsWith("update")) ||
-						(tempSQLStr.ToLower().StartsWith("delete")) ||
-						(tempSQLStr.ToLower().StartsWith("truncate")) ||
-						(tempSQLStr.ToLower().StartsWith("drop")))
+						(!tempSQLStr.ToLower().StartsWith("select")))
 					{
 						if (!StringUtil.ifEmpty(Request["admpwd"],"").Equals(System.Configuration.ConfigurationSettings.AppSettings["admpwd"]))
 						{
 							if (!tempSQLStr.Trim(new char[]{' ','\n','\r','\t'}).Equals(""))
 							{
-								Response.Write("<HR size=3 color=\"black\"/><PRE class=bordered>"+tempSQLStr+"</PRE><P class=subtitl>SQL Command requires password</P>\r\n");
+								Response.Write("<HR size=3 color=\"black\"/><PRE class=bordered>"+System.Web.HttpUtility.HtmlEncode(tempSQLStr)+"</PRE><P class=subtitl>SQL Command requires password</P>\r\n");
 							}
 							goto nextSQL;
 						}
@@ -147,7 +143,7 @@ namespace SQLIdl
 								}
 								else
 								{
-									Response.Write("<BR><BR><DIV class=subtitl>"+tempSQLStr+"</DIV>");
+									Response.Write("<BR><BR><DIV class=subtitl>"+System.Web.HttpUtility.HtmlEncode(tempSQLStr)+"</DIV>");
 								}
 								
 							}
@@ -159,7 +155,7 @@ namespace SQLIdl
 					}
 					catch (Exception ers)
 					{
-						Response.Write("<BR><BR><DIV class=subtitl>Error <B>"+ers.Message+"</B></DIV>");
+						Response.Write("<BR><BR><DIV class=subtitl>Error <B>"+System.Web.HttpUtility.HtmlEncode(ers.Message)+"</B></DIV>");
 					}
 nextSQL:
 					
@@ -194,19 +190,19 @@ nextSQL:
 							Response.Write(er.StackTrace);
 						}
 
-						Response.Write("<DIV>"+tempSQLStr+"</DIV><DIV id=myDiv"
+						Response.Write("<DIV>"+System.Web.HttpUtility.HtmlEncode(tempSQLStr)+"</DIV><DIV id=myDiv"
 							+ executeCount + " class=subtitl>Execute Time: "+(elapsedTicks/1000) 
 							+ " ms,&nbsp;<SPAN id=mySpan" + 
 							executeCount + ">Processing and Loading...&nbsp;<INPUT type=button value=Cancel onclick=\"javascript:DBFrm.commandType.value='CANCEL';DBFrm.submit();\"></SPAN></DIV>\r\n");
 						Response.Flush();
 						DataTable dt=dr.GetSchemaTable();
-						Response.Write("<TABLE class=MainTable border=1 cellspacing=0 cellpadding=0 id=tblData" + executeCount + " name=tblData" + executeCount + " firstTable='"+firstTableName+"'>");
+						Response.Write("<TABLE class=MainTable border=1 cellspacing=0 cellpadding=0 id=tblData" + executeCount + " name=tblData" + executeCount + " firstTable='"+System.Web.HttpUtility.HtmlEncode(firstTableName)+"'>");
 						if (!isVerticalDisplay)
 						{
 							Response.Write("<TR><TH><INPUT type=checkbox onclick=\"selectAllRows(tblData" +  executeCount + ")\"></TH>");
 							for (int i=0;i<dr.FieldCount;i++)
 							{
-								Response.Write("<TH>"+dt.Rows[i]["ColumnName"]+"</TH>");
+								Response.Write("<TH>"+System.Web.HttpUtility.HtmlEncode(dt.Rows[i]["ColumnName"])+"</TH>");
 								Response.Flush();
 							}
 							Response.Write("</TR>");
@@ -235,7 +231,7 @@ nextSQL:
 								if (isVerticalDisplay)
 								{
 									Response.Write("<TR>");
-									Response.Write("<TH>"+ dt.Rows[i]["ColumnName"] +"</TH>");
+									Response.Write("<TH>"+ System.Web.HttpUtility.HtmlEncode(dt.Rows[i]["ColumnName"]) +"</TH>");
 								}
 								Response.Write("<TD>");
 								try 
@@ -333,7 +329,10 @@ nextSQL:
 			{
 				dr.Close();
 			}
-			conn.Close();
+			if (conn!=null)
+			{
+				conn.Close();
+			}
 		}
 		#region Web Form Designer generated code
 		override protected void OnInit(EventArgs e)

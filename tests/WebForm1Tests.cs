@@ -104,8 +104,8 @@ namespace SQLIdl.Tests
 		public void SelectShowsHeadersThenStopsAtTheTimeLimit()
 		{
 			site.Admin("drop table if exists t_rows; create table t_rows (id int, name varchar(20)); insert into t_rows values (1,'alpha')");
-			string html=site.Post("select id, name from t_rows");
-			Assert.Contains("<DIV>select id, name from t_rows</DIV>",html);
+			string html=site.Post("select id, name from t_rows where id<2");
+			Assert.Contains("<DIV>select id, name from t_rows where id&lt;2</DIV>",html);
 			Assert.Contains("Execute Time",html);
 			Assert.Contains("firstTable='T_ROWS'",html);
 			int headers=html.IndexOf("<TH>id</TH><TH>name</TH>");
@@ -124,11 +124,11 @@ namespace SQLIdl.Tests
 		public void WriteStatementsNeedThePassword()
 		{
 			site.Admin("drop table if exists t_write; create table t_write (id int, name varchar(20)); insert into t_write values (1,'a')");
-			string writes="insert into t_write values (2,'b'); update t_write set name='z'; delete from t_write; truncate t_write; drop table t_write";
+			string writes="insert into t_write values (2,'b'); update t_write set name='z'; delete from t_write; truncate t_write; drop table t_write; alter table t_write add c int";
 			foreach (string password in new[] { "","wrong" })
 			{
 				string html=site.Post(writes,"admpwd",password);
-				Assert.Equal(5,html.Split("SQL Command requires password").Length-1);
+				Assert.Equal(6,html.Split("SQL Command requires password").Length-1);
 			}
 			Found("select id from t_write where id=1 and name='a'");
 			Assert.Contains("No records found",site.Post("select id from t_write where id=2"));
@@ -153,6 +153,7 @@ namespace SQLIdl.Tests
 			Assert.DoesNotContain("Error",html);
 			Found("select id from t_split where name='x;y'");
 			Found("select id from t_split where id=2");
+			Assert.Contains("unterminated quoted string",site.Post("select 'a;"));
 		}
 
 		[Fact]
@@ -179,7 +180,7 @@ namespace SQLIdl.Tests
 		}
 
 		[Theory]
-		[InlineData("select id from t_missing","def","","relation \"t_missing\" does not exist")]
+		[InlineData("select id from t_missing","def","","relation &quot;t_missing&quot; does not exist")]
 		[InlineData("select 1","nosuch","","Object reference")]
 		[InlineData("select 1","def",Site.ConStr+"x","password authentication failed")]
 		public void ErrorsShowTheirMessage(string sqlText,string env,string dburl,string message)
