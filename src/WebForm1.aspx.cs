@@ -45,21 +45,21 @@ namespace SQLIdl
 					conn=new System.Data.OleDb.OleDbConnection(sConnStr);
 					conn.Open();
 					cmd=new System.Data.OleDb.OleDbCommand();
-					cmd.Connection=(System.Data.OleDb.OleDbConnection) conn;
+					cmd.Connection=conn;
 				}
 				else if (sDP.Equals("Sql"))
 				{
 					conn=new System.Data.SqlClient.SqlConnection(sConnStr);
 					conn.Open();
 					cmd=new System.Data.SqlClient.SqlCommand();
-					cmd.Connection=(System.Data.SqlClient.SqlConnection) conn;
+					cmd.Connection=conn;
 				}
 				else if (sDP.Equals("ODBC"))
 				{
 					conn=new System.Data.Odbc.OdbcConnection(sConnStr);
 					conn.Open();
 					cmd=new System.Data.Odbc.OdbcCommand();
-					cmd.Connection=(System.Data.Odbc.OdbcConnection) conn;
+					cmd.Connection=conn;
 				}
 			}
 			catch (Exception er)
