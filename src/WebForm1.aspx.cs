@@ -129,7 +129,7 @@ namespace SQLIdl
 					try
 					{
 						startTicks = DateTime.Now.Ticks;
-						cmd.CommandText=tempSQLStr.ToString();
+						cmd.CommandText=tempSQLStr;
 						dr=cmd.ExecuteReader();
 						elapsedTicks = (DateTime.Now.Ticks - startTicks)/10;
 						if (dr != null)
