@@ -244,15 +244,15 @@ nextSQL:
 									else
 									{
 										Response.Write("<SPAN contentEditable=true>");
-										string sss = System.Web.HttpUtility.HtmlEncode(readObject.ToString().Replace(' ','\u00A0'));
+										string cellText = System.Web.HttpUtility.HtmlEncode(readObject.ToString().Replace(' ','\u00A0'));
 
-										if (sss.IndexOf('\n') != -1)
+										if (cellText.IndexOf('\n') != -1)
 										{
-											Response.Write("<PRE>"+sss+"</PRE>");
+											Response.Write("<PRE>"+cellText+"</PRE>");
 										}
 										else
 										{
-											Response.Write(sss);
+											Response.Write(cellText);
 										}
 										Response.Write("</SPAN>");
 									}
